@@ -19,7 +19,7 @@ internal sealed class Launcher : Form
 {
     private const string VersionResource = "LmuTrainer.version.txt";
     private const string WebView2DownloadUrl = "https://developer.microsoft.com/microsoft-edge/webview2/";
-    private const string UpdateServerUrl = "https://updates.example";
+    private static readonly string UpdateServerUrl = Environment.GetEnvironmentVariable("LMU_TRAINER_UPDATE_SERVER") ?? "https://updates.example";
 
     private readonly Label _status;
     private readonly ProgressBar _progress;
