@@ -58,9 +58,9 @@ internal static class Harness
         }
     }
 
-    public static object NewLauncher(params string[] arguments)
+    public static object NewLauncher()
     {
-        return Activator.CreateInstance(Launcher, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { arguments }, null);
+        return Activator.CreateInstance(Launcher, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { new string[0] }, null);
     }
 
     /// <summary>Makes one of Launcher.exe's data classes, with the members given as name, value pairs.</summary>
