@@ -12,4 +12,4 @@ server=$!
 trap 'kill $server' EXIT
 until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do sleep 0.2; done
 cert-sync --quiet --user stubs/update-server/cert.pem
-LMU_TRAINER_UPDATE_SERVER=${LMU_TRAINER_UPDATE_SERVER:-https://localhost:$port} MONO_IOMAP=all mono src/bin/Debug/net48/Launcher.exe "$@"
+LMU_TRAINER_UPDATE_SERVER=${LMU_TRAINER_UPDATE_SERVER:-https://localhost:$port} mono src/bin/Debug/net48/Launcher.exe "$@"

@@ -38,7 +38,7 @@ internal static class Harness
             key.Flush();
         }
         // The first start of the server makes its certificate.
-        using (new UpdateServer("1.0.0", Package))
+        using (new UpdateServer("1.0.0"))
         {
         }
         Run("cert-sync", "--quiet --user \"" + Path.Combine(Root, "stubs", "update-server", "cert.pem") + "\"");
@@ -160,15 +160,15 @@ internal static class Harness
     }
 }
 
-/// <summary>The stand-in update server, offering a folder as the package of a version.</summary>
+/// <summary>The stand-in update server, offering the stand-in shell's package folder as a version.</summary>
 internal sealed class UpdateServer : IDisposable
 {
     private readonly Process _process;
     private readonly StringBuilder _log = new StringBuilder();
 
-    public UpdateServer(string version, string folder)
+    public UpdateServer(string version)
     {
-        var start = new ProcessStartInfo("python3", "\"" + Path.Combine(Harness.Root, "stubs", "update-server", "server.py") + "\" " + Harness.Port + " " + version + " \"" + folder + "\"");
+        var start = new ProcessStartInfo("python3", "\"" + Path.Combine(Harness.Root, "stubs", "update-server", "server.py") + "\" " + Harness.Port + " " + version + " \"" + Harness.Package + "\"");
         start.UseShellExecute = false;
         start.RedirectStandardError = true;
         _process = Process.Start(start);

@@ -18,7 +18,7 @@ public class JobTests
     public void FirstInstallDownloadsCachesInstallsAndStartsTheShell()
     {
         string data = Harness.NewFolder();
-        using (var server = new UpdateServer("1.0.0", Harness.Package))
+        using (var server = new UpdateServer("1.0.0"))
         {
             Assert.Equal(Path.Combine(App(data, "1.0.0"), "desktop", "bin") + "/ ", Harness.RunToShell(data, Harness.Server));
             Assert.Contains("GET /package.zip", server.Log);
@@ -33,9 +33,9 @@ public class JobTests
     public void UpdateInstallsANewerVersionAndRemovesTheOlder()
     {
         string data = Harness.NewFolder();
-        using (new UpdateServer("1.0.0", Harness.Package))
+        using (new UpdateServer("1.0.0"))
             Harness.RunToShell(data, Harness.Server);
-        using (var server = new UpdateServer("1.1.0", Harness.Package))
+        using (var server = new UpdateServer("1.1.0"))
         {
             Assert.StartsWith(App(data, "1.1.0"), Harness.RunToShell(data, Harness.Server));
             Assert.Contains("GET /package.zip", server.Log);
@@ -54,7 +54,7 @@ public class JobTests
     public void OfflineStartsTheNewestInstalledOrAVerifiedCachedPackage()
     {
         string data = Harness.NewFolder();
-        using (new UpdateServer("1.0.0", Harness.Package))
+        using (new UpdateServer("1.0.0"))
             Harness.RunToShell(data, Harness.Server);
 
         foreach (string version in new[] { "1.10.0", "2.1.0", "1.9.0" })
@@ -87,7 +87,7 @@ public class JobTests
     public void ReinstallInstallsTheSameVersionAgainAndDemoReachesTheShell()
     {
         string data = Harness.NewFolder();
-        using (new UpdateServer("1.0.0", Harness.Package))
+        using (new UpdateServer("1.0.0"))
         {
             Harness.RunToShell(data, Harness.Server);
             string stray = Path.Combine(App(data, "1.0.0"), "stray");
@@ -102,7 +102,7 @@ public class JobTests
     public void WithoutWebView2ThePromptsOkEndsTheLauncherBeforeAnythingIsDone()
     {
         string data = Harness.NewFolder();
-        using (var server = new UpdateServer("1.0.0", Harness.Package))
+        using (var server = new UpdateServer("1.0.0"))
         {
             Assert.True(Harness.EndsWithReturn(Harness.Start(data, Harness.NewFolder(), Harness.Server)));
             Assert.Equal("", server.Log);

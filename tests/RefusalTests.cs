@@ -9,7 +9,7 @@ public class RefusalTests
     [Fact]
     public void DownloadPackageRefusesForeignUrlsAndBodiesThatDoNotMatch()
     {
-        using (new UpdateServer("1.0.0", Harness.Package))
+        using (new UpdateServer("1.0.0"))
         {
             object launcher = Harness.NewLauncher();
             object manifest = Harness.Call(null, "FetchManifest");
@@ -38,7 +38,7 @@ public class RefusalTests
     [Fact]
     public void ACachedPackageThatNoLongerMatchesItsHashIsDownloadedAgain()
     {
-        using (var server = new UpdateServer("1.0.0", Harness.Package))
+        using (var server = new UpdateServer("1.0.0"))
         {
             string hash = (string)Harness.Member(Harness.Call(null, "FetchManifest"), "PackageSha256");
             string data = Harness.NewFolder();
