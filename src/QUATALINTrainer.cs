@@ -1,30 +1,26 @@
-using System;
-using System.IO;
-using System.Security.Cryptography;
-using System.Runtime.Serialization.Json;
-using System.Windows.Forms;
+using System.Runtime.Serialization;
 
 /// <summary>
 /// Serialized by DataContractJsonSerializer; only members marked DataMember are read or written,
 /// under the lowercase names given, so renaming properties is safe but changing Name breaks the
 /// wire format.
 /// </summary>
-[System.Runtime.Serialization.DataContractAttribute]
+[DataContract]
 internal sealed class ClientManifest
 {
-    [System.Runtime.Serialization.DataMemberAttribute(Name = "available")]
+    [DataMember(Name = "available")]
     public bool Available { get; set; }
 
-    [System.Runtime.Serialization.DataMemberAttribute(Name = "version")]
+    [DataMember(Name = "version")]
     public string Version { get; set; }
 
-    [System.Runtime.Serialization.DataMemberAttribute(Name = "packageSizeBytes")]
+    [DataMember(Name = "packageSizeBytes")]
     public long PackageSizeBytes { get; set; }
 
-    [System.Runtime.Serialization.DataMemberAttribute(Name = "packageSha256")]
+    [DataMember(Name = "packageSha256")]
     public string PackageSha256 { get; set; }
 
-    [System.Runtime.Serialization.DataMemberAttribute(Name = "packageUrl")]
+    [DataMember(Name = "packageUrl")]
     public string PackageUrl { get; set; }
 }
 
