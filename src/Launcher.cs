@@ -8,6 +8,8 @@ using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -89,7 +91,7 @@ internal sealed class Launcher : Form
         return false;
     }
 
-    private async System.Threading.Tasks.Task RunAsync()
+    private async Task RunAsync()
     {
         try
         {
@@ -118,7 +120,7 @@ internal sealed class Launcher : Form
             try
             {
                 SetStatus("Checking for the latest LMU Trainer…", 2);
-                remoteManifest = await System.Threading.Tasks.Task.Run(delegate { return FetchManifest(); });
+                remoteManifest = await Task.Run(delegate { return FetchManifest(); });
             }
             catch
             {
@@ -149,7 +151,7 @@ internal sealed class Launcher : Form
                 if (_reinstall && Directory.Exists(installRoot))
                 {
                     SetStatus("Removing the previous installation…", 90);
-                    await System.Threading.Tasks.Task.Run(delegate { DeleteDirectory(installRoot); });
+                    await Task.Run(delegate { DeleteDirectory(installRoot); });
                 }
 
                 // The marker is written only after extraction and the move succeed, so an
@@ -157,7 +159,7 @@ internal sealed class Launcher : Form
                 if (!File.Exists(marker))
                 {
                     SetStatus("Installing LMU Trainer " + package.Version + "…", 91);
-                    await System.Threading.Tasks.Task.Run(delegate { Install(package.Path, installRoot, marker); });
+                    await Task.Run(delegate { Install(package.Path, installRoot, marker); });
                 }
 
                 // After this point installedVersion names the package just handled, even if the
@@ -174,7 +176,7 @@ internal sealed class Launcher : Form
             SetStatus("Starting LMU Trainer " + installedVersion + "…", 100);
             // Old versions are removed before the shell starts, so a locked directory from an
             // earlier run is retried for up to about six seconds.
-            await System.Threading.Tasks.Task.Run(delegate { RemoveOldVersions(appRoot, installedVersion); });
+            await Task.Run(delegate { RemoveOldVersions(appRoot, installedVersion); });
             StartShell(installed, dataRoot);
             Close();
         }
@@ -240,7 +242,7 @@ internal sealed class Launcher : Form
         }
     }
 
-    private async System.Threading.Tasks.Task<CachedPackage> EnsureRemotePackageAsync(string cacheRoot, ClientManifest manifest)
+    private async Task<CachedPackage> EnsureRemotePackageAsync(string cacheRoot, ClientManifest manifest)
     {
         string expectedHash = manifest.PackageSha256.ToLowerInvariant();
         string target = Path.Combine(cacheRoot, "LMU-Trainer-package-" + expectedHash + ".zip");
@@ -249,7 +251,7 @@ internal sealed class Launcher : Form
         // reused only if its contents still hash to that value.
         if (!File.Exists(target) || !HashMatches(target, expectedHash))
         {
-            await System.Threading.Tasks.Task.Run(delegate { DownloadPackage(manifest, target); });
+            await Task.Run(delegate { DownloadPackage(manifest, target); });
         }
 
         // Checked again after the download, because a reused file or a replaced file must pass the
@@ -662,7 +664,7 @@ internal sealed class Launcher : Form
             }
             if (!remaining)
                 return;
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
         }
     }
 
