@@ -460,7 +460,7 @@ internal sealed class Launcher : Form
                     done++;
                     // Maps extraction onto the 91..99 band. Example: 50 of 200 entries gives 91 +
                     // 2 = 93. An empty archive jumps straight to 99.
-                    int percent = total == 0 ? 99 : 91 + (int)(done * 8 / total);
+                    int percent = total == 0 ? 99 : 91 + done * 8 / total;
                     try { BeginInvoke(new Action(delegate { SetStatus(_status.Text, percent); })); } catch { }
                 }
             }
