@@ -381,14 +381,14 @@ internal sealed class Launcher : Form
     private static void WriteCachedPackage(string cacheRoot, CachedPackage package)
     {
         string temporary = Path.Combine(cacheRoot, "current.tmp");
-        string marker = Path.Combine(cacheRoot, "current.txt");
+        string pointer = Path.Combine(cacheRoot, "current.txt");
         // Written to a temporary file and then moved, so a crash leaves either the old current.txt
         // or the new one, never a truncated one. The format is three lines: version, size and
         // lowercase hash.
         File.WriteAllText(temporary, package.Version + "\n" + package.SizeBytes + "\n" + package.Sha256, new UTF8Encoding(false));
-        if (File.Exists(marker))
-            File.Delete(marker);
-        File.Move(temporary, marker);
+        if (File.Exists(pointer))
+            File.Delete(pointer);
+        File.Move(temporary, pointer);
     }
 
     private static CachedPackage ReadCachedPackage(string cacheRoot)
